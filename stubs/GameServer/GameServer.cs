@@ -80,7 +80,7 @@ public sealed class StandInServer
                 case "round_end": RoundEnd(ParseTeam(w[1])); break;
                 case "warmup": _rules.WarmupPeriod = w[1] == "on"; PluginHost.Print($"[game] Warmup {w[1]}"); break;
                 case "mvp": Host.Fire(new EventRoundMvp { Userid = P(w[1]) }); break;
-                case "admin": (Host.Permissions.TryGetValue(P(w[1]).SteamID, out var set) ? set : Host.Permissions[P(w[1]).SteamID] = new()).Add(w[2]); break;
+                case "admin": Admin(P(w[1]), w[2]); break;
                 case "reload": Host.Reload(w[1]); break;
                 case "wait": Host.Advance(float.Parse(w[1])); break;
                 case "sleep": Sleep(float.Parse(w[1])); break;
@@ -91,7 +91,7 @@ public sealed class StandInServer
                     break;
             }
         }
-        catch (Exception ex) when (ex is InvalidOperationException or IndexOutOfRangeException or FormatException)
+        catch (Exception ex)
         {
             PluginHost.Print($"[server] Cannot run '{line}': {ex.Message}");
         }
@@ -107,6 +107,13 @@ public sealed class StandInServer
         Host.Players.Add(player);
         PluginHost.Print($"[game] {name} connected ({(bot ? "bot" : steamId)}, slot {slot})");
         Host.Fire(new EventPlayerConnectFull { Userid = player });
+    }
+
+    private void Admin(CCSPlayerController player, string permission)
+    {
+        if (!Host.Permissions.TryGetValue(player.SteamID, out var held)) Host.Permissions[player.SteamID] = held = new();
+        held.Add(permission);
+        PluginHost.Print($"[game] {player.PlayerName} has {permission}");
     }
 
     private void Team(CCSPlayerController player, CsTeam team)

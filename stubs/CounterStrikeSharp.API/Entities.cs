@@ -148,7 +148,7 @@ namespace CounterStrikeSharp.API.Core
         public PlayerButtons Buttons { get; set; }
         public CHandle<CCSPlayerPawn> PlayerPawn { get; set; } = new(null);
         public CCSPlayerController_InGameMoneyServices InGameMoneyServices { get; }
-        public string CenterHtml { get; private set; } = "";
+        internal string CenterHtml { get; private set; } = "";
 
         public void PrintToChat(string message) => PluginHost.Print($"[chat] {PlayerName}: {message}");
 

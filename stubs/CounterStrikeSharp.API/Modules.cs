@@ -8,11 +8,11 @@ namespace CounterStrikeSharp.API.Modules.Commands
     public enum CommandUsage { CLIENT_AND_SERVER, CLIENT_ONLY, SERVER_ONLY }
 
     [AttributeUsage(AttributeTargets.Method)]
-    public class CommandHelper(int minArgs = 0, string usage = "", CommandUsage whoCanExecute = CommandUsage.CLIENT_AND_SERVER) : Attribute
+    public class CommandHelper : Attribute
     {
-        public int MinArgs => minArgs;
-        public string Usage => usage;
-        public CommandUsage WhoCanExecute => whoCanExecute;
+        public CommandHelper(int minArgs = 0, string usage = "", CommandUsage whoCanExecute = CommandUsage.CLIENT_AND_SERVER) => WhoCanExecute = whoCanExecute;
+
+        public CommandUsage WhoCanExecute { get; }
     }
 
     public class CommandInfo(CCSPlayerController? player, string[] args)
@@ -48,8 +48,8 @@ namespace CounterStrikeSharp.API.Modules.Timers
 
     public class Timer(float interval, Action callback, TimerFlags flags, float due)
     {
-        public float Interval => interval;
-        public TimerFlags Flags => flags;
+        internal float Interval => interval;
+        internal TimerFlags Flags => flags;
         internal Action Callback => callback;
         internal float Due = due;
         internal bool Killed;

@@ -78,19 +78,20 @@ namespace CounterStrikeSharp.API.Core
 namespace CounterStrikeSharp.API.Core.Attributes
 {
     [AttributeUsage(AttributeTargets.Class)]
-    public class MinimumApiVersion(int version) : Attribute
+    public class MinimumApiVersion : Attribute
     {
-        public int Version => version;
+        public MinimumApiVersion(int version) { }
     }
 }
 
 namespace CounterStrikeSharp.API.Core.Attributes.Registration
 {
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
-    public class ConsoleCommandAttribute(string command, string description = "") : Attribute
+    public class ConsoleCommandAttribute : Attribute
     {
-        public string Command => command;
-        public string Description => description;
+        public ConsoleCommandAttribute(string command, string description = "") => Command = command;
+
+        public string Command { get; }
     }
 }
 

@@ -18,6 +18,7 @@ public sealed class TestServer : IDisposable
         Environment.GetEnvironmentVariable("CS2VIP_TEST_DB") ?? VipConfig.Default().Database.ConnectionString;
 
     private readonly StringWriter _output = new();
+    private readonly TextWriter _synchronized;
     private readonly TextWriter _console = Console.Out;
     private int _mark;
 
@@ -36,11 +37,12 @@ public sealed class TestServer : IDisposable
         }
         if (Environment.GetEnvironmentVariable("CS2VIP_TEST_DB") != null)
             WriteJson("CS2VipPlugin/CS2VipPlugin.json", new JsonObject { ["Database"] = new JsonObject { ["ConnectionString"] = ConnectionString } });
-        Console.SetOut(TextWriter.Synchronized(_output));
+        Console.SetOut(_synchronized = TextWriter.Synchronized(_output));
         Game = new StandInServer(Root, menuApi);
     }
 
-    public string Output => _output.ToString();
+    /// <summary>Read under the lock that the synchronized writer takes, as background tasks may be printing.</summary>
+    public string Output { get { lock (_synchronized) return _output.ToString(); } }
 
     /// <summary>What the server printed since the last Run.</summary>
     public string Recent => Output[_mark..];

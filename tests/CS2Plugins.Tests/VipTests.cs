@@ -10,7 +10,9 @@ public class VipTests
     private static TestServer Start(bool menuApi = true)
     {
         TestServer.Sql("DROP TABLE IF EXISTS vip_settings, vip_players");
-        return new TestServer(menuApi).WaitFor("Database initialized successfully!");
+        // An earlier server's plugin may still print its own line late, so the tables are checked too.
+        return new TestServer(menuApi).WaitFor("Database initialized successfully!").Until(() => TestServer.Sql(
+            "SELECT COUNT(*) FROM information_schema.tables WHERE table_schema = DATABASE() AND table_name IN ('vip_players', 'vip_settings')") == 2, "the VIP tables");
     }
 
     /// <summary>Alice, a VIP of the group for 30 days, connected on CT.</summary>

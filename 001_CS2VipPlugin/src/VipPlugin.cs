@@ -302,7 +302,7 @@ public sealed partial class VipPlugin : BasePlugin, IPluginConfig<VipConfig>
                 await connection.OpenAsync();
 
                 // First, get list of expired SteamIDs
-                var selectQuery = "SELECT `steamid` FROM `vip_players` WHERE `expires_at` IS NOT NULL AND `expires_at` < NOW()";
+                var selectQuery = "SELECT `steamid` FROM `vip_players` WHERE `expires_at` IS NOT NULL AND `expires_at` < UTC_TIMESTAMP()";
                 await using var selectCmd = new MySqlCommand(selectQuery, connection);
                 await using var reader = await selectCmd.ExecuteReaderAsync();
 
@@ -320,7 +320,7 @@ public sealed partial class VipPlugin : BasePlugin, IPluginConfig<VipConfig>
                 if (expiredSteamIds.Count == 0) return;
 
                 // Delete from vip_players
-                var deletePlayersQuery = "DELETE FROM `vip_players` WHERE `expires_at` IS NOT NULL AND `expires_at` < NOW()";
+                var deletePlayersQuery = "DELETE FROM `vip_players` WHERE `expires_at` IS NOT NULL AND `expires_at` < UTC_TIMESTAMP()";
                 await using var deletePlayersCmd = new MySqlCommand(deletePlayersQuery, connection);
                 var deleted = await deletePlayersCmd.ExecuteNonQueryAsync();
 
@@ -376,7 +376,7 @@ public sealed partial class VipPlugin : BasePlugin, IPluginConfig<VipConfig>
             await connection.OpenAsync();
 
             // First, delete expired players
-            var deleteExpiredQuery = "DELETE FROM `vip_players` WHERE `expires_at` IS NOT NULL AND `expires_at` < NOW()";
+            var deleteExpiredQuery = "DELETE FROM `vip_players` WHERE `expires_at` IS NOT NULL AND `expires_at` < UTC_TIMESTAMP()";
             await using (var deleteCmd = new MySqlCommand(deleteExpiredQuery, connection))
             {
                 var deleted = await deleteCmd.ExecuteNonQueryAsync();
@@ -529,7 +529,7 @@ public sealed partial class VipPlugin : BasePlugin, IPluginConfig<VipConfig>
                 SELECT `steamid`, `player_name`, `vip_group`, `expires_at` 
                 FROM `vip_players` 
                 WHERE `steamid` = @steamid 
-                AND (`expires_at` IS NULL OR `expires_at` > NOW())";
+                AND (`expires_at` IS NULL OR `expires_at` > UTC_TIMESTAMP())";
 
             await using var cmd = new MySqlCommand(query, connection);
             cmd.Parameters.AddWithValue("@steamid", steamId);
@@ -575,7 +575,7 @@ public sealed partial class VipPlugin : BasePlugin, IPluginConfig<VipConfig>
                 SELECT `steamid`, `player_name`, `vip_group`, `expires_at` 
                 FROM `vip_players` 
                 WHERE `steamid` = @steamid 
-                AND (`expires_at` IS NULL OR `expires_at` > NOW())";
+                AND (`expires_at` IS NULL OR `expires_at` > UTC_TIMESTAMP())";
 
             await using var vipCmd = new MySqlCommand(vipQuery, connection);
             vipCmd.Parameters.AddWithValue("@steamid", steamId);

@@ -19,7 +19,7 @@ public class VipTests
     private static TestServer WithVip(string group = "#VIPPlus", bool menuApi = true)
     {
         var server = Start(menuApi);
-        TestServer.Sql("INSERT INTO vip_players (steamid, player_name, vip_group, expires_at) VALUES (@id, 'Alice', @group, NOW() + INTERVAL 30 DAY)",
+        TestServer.Sql("INSERT INTO vip_players (steamid, player_name, vip_group, expires_at) VALUES (@id, 'Alice', @group, UTC_TIMESTAMP() + INTERVAL 30 DAY)",
             ("@id", Alice), ("@group", group));
         return server.Run($"connect Alice {Alice}", "team Alice ct").WaitFor("Welcome back, VIP!");
     }
@@ -203,7 +203,7 @@ public class VipTests
     public void Spawn_RemovesAVipFoundExpired()
     {
         using var server = WithVip();
-        TestServer.Sql("UPDATE vip_players SET expires_at = NOW() + INTERVAL 1 SECOND");
+        TestServer.Sql("UPDATE vip_players SET expires_at = UTC_TIMESTAMP() + INTERVAL 1 SECOND");
         server.Run("css_reloadvip").WaitFor("Reloaded 1 VIP players");
         Thread.Sleep(1500);
         server.Run("spawn Alice").WaitFor("[chat] Alice:  Your VIP has expired!").WaitFor($"Successfully removed player {Alice}");
@@ -240,7 +240,7 @@ public class VipTests
     public void ExpiryCheck_RemovesExpiredRowsEveryFiveMinutes_AndTellsOnlinePlayers()
     {
         using var server = WithVip();
-        TestServer.Sql("UPDATE vip_players SET expires_at = NOW() - INTERVAL 1 DAY");
+        TestServer.Sql("UPDATE vip_players SET expires_at = UTC_TIMESTAMP() - INTERVAL 1 DAY");
         server.Run("wait 300").WaitFor("Auto-removed 1 expired VIP players.").WaitFor("[chat] Alice:  ★ Your VIP status has expired!");
         Assert.Equal(0, TestServer.Sql("SELECT COUNT(*) FROM vip_players"));
     }

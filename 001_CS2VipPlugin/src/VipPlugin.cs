@@ -1186,11 +1186,13 @@ public sealed partial class VipPlugin : BasePlugin, IPluginConfig<VipConfig>
 
             menu.AddMenuOption("Save Settings", (CCSPlayerController p, ChatMenuOption opt) =>
             {
-                if (_playerPrefs.TryGetValue(p.SteamID, out var playerPrefs))
+                // The SteamID is read here, on the game thread, not inside the background task.
+                var saveSteamId = p.SteamID;
+                if (_playerPrefs.TryGetValue(saveSteamId, out var playerPrefs))
                 {
                     // The save runs in the background and the confirmation is printed before the
                     // write finishes. A failed write is only logged to the console.
-                    Task.Run(async () => await SavePlayerSettingsAsync(p.SteamID, playerPrefs));
+                    Task.Run(async () => await SavePlayerSettingsAsync(saveSteamId, playerPrefs));
                     p.PrintToChat($" {ChatColors.Green}[VIP] {ChatColors.White}Settings {ChatColors.Lime}saved{ChatColors.White}!");
                 }
                 ShowVipMenu(p, vipData, group);
@@ -1234,9 +1236,10 @@ public sealed partial class VipPlugin : BasePlugin, IPluginConfig<VipConfig>
 
             menu.AddMenuOption("Save", (CCSPlayerController p, ChatMenuOption option) =>
             {
-                if (_playerPrefs.TryGetValue(p.SteamID, out var playerPrefs))
+                var saveSteamId = p.SteamID;
+                if (_playerPrefs.TryGetValue(saveSteamId, out var playerPrefs))
                 {
-                    Task.Run(async () => await SavePlayerSettingsAsync(p.SteamID, playerPrefs));
+                    Task.Run(async () => await SavePlayerSettingsAsync(saveSteamId, playerPrefs));
                     p.PrintToChat($" {ChatColors.Green}[VIP] {ChatColors.White}Settings saved!");
                 }
             });

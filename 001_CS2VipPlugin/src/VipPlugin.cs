@@ -353,6 +353,7 @@ public sealed partial class VipPlugin : BasePlugin, IPluginConfig<VipConfig>
                     // that controllers are touched only on the game thread.
                     foreach (var steamId in expiredSteamIds)
                     {
+                        _doubleJumpEnabledPlayers.Remove(steamId);
                         var player = GetPlayerBySteamId(steamId);
                         if (player != null && player.IsValid)
                         {
@@ -408,19 +409,23 @@ public sealed partial class VipPlugin : BasePlugin, IPluginConfig<VipConfig>
                 };
             }
 
-            // Initialize double jump for loaded VIP players
-            _doubleJumpEnabledPlayers.Clear();
-            // The double-jump set is rebuilt from the reloaded cache. Members whose group name is
-            // missing from the groups config are left out.
-            foreach (var kvp in _vipPlayers)
+            // Initialize double jump for loaded VIP players on the game thread, where OnTick,
+            // connects and disconnects use the same set.
+            Server.NextFrame(() =>
             {
-                if (_groupsConfig.Groups.TryGetValue(kvp.Value.GroupName, out var grp) && grp.DoubleJump)
+                _doubleJumpEnabledPlayers.Clear();
+                // The double-jump set is rebuilt from the reloaded cache. Members whose group name
+                // is missing from the groups config are left out.
+                foreach (var kvp in _vipPlayers)
                 {
-                    _doubleJumpEnabledPlayers.Add(kvp.Key);
+                    if (_groupsConfig.Groups.TryGetValue(kvp.Value.GroupName, out var grp) && grp.DoubleJump)
+                    {
+                        _doubleJumpEnabledPlayers.Add(kvp.Key);
+                    }
                 }
-            }
 
-            Console.WriteLine($"[VIP] Loaded {_vipPlayers.Count} VIP players from database ({_doubleJumpEnabledPlayers.Count} with double jump).");
+                Console.WriteLine($"[VIP] Loaded {_vipPlayers.Count} VIP players from database ({_doubleJumpEnabledPlayers.Count} with double jump).");
+            });
         }
         catch (Exception ex)
         {
@@ -835,6 +840,12 @@ public sealed partial class VipPlugin : BasePlugin, IPluginConfig<VipConfig>
                             targetPlayer.PrintToChat($" {ChatColors.Green}★ {ChatColors.Gold}Your VIP group has been changed! {ChatColors.White}{oldGroup} → {ChatColors.Magenta}{groupName}");
                             targetPlayer.PrintToChat($" {ChatColors.Grey}Your VIP preferences have been reset. Use {ChatColors.Lime}!vip {ChatColors.Grey}to configure them.");
                         }
+
+                        // Double jump follows the new group at once, as it does at connect
+                        if (_groupsConfig.Groups.TryGetValue(groupName, out var vipGroup) && vipGroup.DoubleJump)
+                            _doubleJumpEnabledPlayers.Add(steamId);
+                        else
+                            _doubleJumpEnabledPlayers.Remove(steamId);
                     }
                 }
                 else
@@ -883,6 +894,7 @@ public sealed partial class VipPlugin : BasePlugin, IPluginConfig<VipConfig>
                     if (targetPlayer != null)
                     {
                         targetPlayer.PrintToChat($" {ChatColors.Red}Your VIP status has been removed.");
+                        _doubleJumpEnabledPlayers.Remove(steamId);
                     }
                 }
                 else
@@ -1350,6 +1362,7 @@ public sealed partial class VipPlugin : BasePlugin, IPluginConfig<VipConfig>
             // for this spawn, even though the cached entry is only dropped once the delete
             // completes.
             _ = Task.Run(async () => await RemoveVipPlayerAsync(steamId));
+            _doubleJumpEnabledPlayers.Remove(steamId);
             player.PrintToChat($" {ChatColors.Red}Your VIP has expired!");
             return HookResult.Continue;
         }

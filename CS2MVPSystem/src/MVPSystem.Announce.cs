@@ -93,7 +93,7 @@ public sealed partial class MVPSystem
     private static string Fill(string template, Dictionary<string, string> values)
         => values.Aggregate(template, (text, pair) => text.Replace(pair.Key, pair.Value));
 
-    /// <summary>The placeholders of both copies' templates (002's and 003's).</summary>
+    /// <summary>The placeholders of both copies' templates (src/ and ConfigVersion1/).</summary>
     private Dictionary<string, string> Placeholders(PlayerRoundStats s, string criteria, int value)
     {
         var hud = St.Config.HudSettings;

@@ -33,7 +33,7 @@ public sealed partial class MVPSystem
     /// </summary>
     private HookResult OnRoundMvp(EventRoundMvp @event, GameEventInfo info)
     {
-        var config = St.Config;
+        var config = State.Config;
         if (!config.PluginEnabled) return HookResult.Continue;
 
         var criteria = Criteria.ContainsKey(config.MvpCriteria) ? config.MvpCriteria : "kills";
@@ -73,20 +73,20 @@ public sealed partial class MVPSystem
 
     private void PrintChat(string text)
     {
-        var prefix = St.Config.ChatPrefix;
+        var prefix = State.Config.ChatPrefix;
         Server.PrintToChatAll(Fill(string.IsNullOrEmpty(prefix) ? $" {text}" : $" {prefix} {text}", ColorTags));
     }
 
     /// <summary>Shows the HUD to every player until display_duration ends.</summary>
     private void ShowHud(string html)
     {
-        St.Msg.HudTimer?.Kill();
+        State.Msg.HudTimer?.Kill();
         var players = Utilities.GetPlayers().Where(p => !p.IsBot).ToList();
         foreach (var player in players) player.PrintToCenterHtml(html);
-        St.Msg.HudTimer = AddTimer(St.Config.HudSettings.DisplayDuration, () =>
+        State.Msg.HudTimer = AddTimer(State.Config.HudSettings.DisplayDuration, () =>
         {
             foreach (var player in players.Where(p => p.IsValid)) player.PrintToCenterHtml("");
-            St.Msg.HudTimer = null;
+            State.Msg.HudTimer = null;
         });
     }
 
@@ -96,12 +96,12 @@ public sealed partial class MVPSystem
     /// <summary>The placeholders of both copies' templates (src/ and ConfigVersion1/).</summary>
     private Dictionary<string, string> Placeholders(PlayerRoundStats s, string criteria, int value)
     {
-        var hud = St.Config.HudSettings;
+        var hud = State.Config.HudSettings;
         var inv = CultureInfo.InvariantCulture;
         var kd = s.Deaths > 0 ? (double)s.Kills / s.Deaths : s.Kills;
         return new Dictionary<string, string>
         {
-            ["{round}"] = St.Msg.Round.ToString(inv),
+            ["{round}"] = State.Msg.Round.ToString(inv),
             ["{PLAYER}"] = s.PlayerName,
             ["{player}"] = s.PlayerName,
             ["{player_name}"] = s.PlayerName,

@@ -9,7 +9,7 @@ public sealed partial class MVPSystem
 {
     private static readonly string[] GrenadeWeapons = { "hegrenade", "inferno", "molotov", "incgrenade", "flashbang", "smokegrenade", "decoy" };
 
-    private readonly MVPState St = new();
+    private readonly MVPState State = new();
 
     /// <summary>A handler whose failure is logged and lets the event go on.</summary>
     private void RegisterEventHandlerSafe<T>(GameEventHandler<T> handler) where T : GameEvent
@@ -29,19 +29,19 @@ public sealed partial class MVPSystem
     }
 
     private PlayerRoundStats? Stats(CCSPlayerController? player)
-        => player != null && player.IsValid && St.Players.TryGetValue(player.Index, out var stats) ? stats : null;
+        => player != null && player.IsValid && State.Players.TryGetValue(player.Index, out var stats) ? stats : null;
 
     private PlayerRoundStats Track(CCSPlayerController player)
-        => St.Players[player.Index] = new PlayerRoundStats { PlayerName = player.PlayerName, Team = player.Team };
+        => State.Players[player.Index] = new PlayerRoundStats { PlayerName = player.PlayerName, Team = player.Team };
 
     private HookResult OnRoundStart(EventRoundStart @event, GameEventInfo info)
     {
-        St.Players.Clear();
-        St.UniqueIndexId2Weapon.Clear();
+        State.Players.Clear();
+        State.UniqueIndexId2Weapon.Clear();
         foreach (var player in Utilities.GetPlayers()) Track(player);
 
         var gameRules = Utilities.FindAllEntitiesByDesignerName<CCSGameRulesProxy>("cs_gamerules").FirstOrDefault()?.GameRules;
-        St.Msg.Round = gameRules != null ? gameRules.TotalRoundsPlayed + 1 : St.Msg.Round + 1;
+        State.Msg.Round = gameRules != null ? gameRules.TotalRoundsPlayed + 1 : State.Msg.Round + 1;
         return HookResult.Continue;
     }
 
@@ -54,8 +54,8 @@ public sealed partial class MVPSystem
     private HookResult OnPlayerDisconnect(EventPlayerDisconnect @event, GameEventInfo info)
     {
         if (@event.Userid is not { } player) return HookResult.Continue;
-        St.Players.Remove(player.Index);
-        St.UniqueIndexId2Weapon.Remove(player.Index);
+        State.Players.Remove(player.Index);
+        State.UniqueIndexId2Weapon.Remove(player.Index);
         return HookResult.Continue;
     }
 
@@ -67,7 +67,7 @@ public sealed partial class MVPSystem
 
     private HookResult OnWeaponFire(EventWeaponFire @event, GameEventInfo info)
     {
-        if (@event.Userid is { IsValid: true } player) St.UniqueIndexId2Weapon[player.Index] = @event.Weapon;
+        if (@event.Userid is { IsValid: true } player) State.UniqueIndexId2Weapon[player.Index] = @event.Weapon;
         return HookResult.Continue;
     }
 
@@ -77,7 +77,7 @@ public sealed partial class MVPSystem
         var victim = @event.Userid;
         var stats = Stats(attacker);
         if (stats == null || victim == null || attacker == victim) return HookResult.Continue;
-        if (attacker!.Team == victim.Team && !St.Config.CountTeamDamage) return HookResult.Continue;
+        if (attacker!.Team == victim.Team && !State.Config.CountTeamDamage) return HookResult.Continue;
 
         stats.DamageDealt += @event.DmgHealth;
         return HookResult.Continue;
@@ -104,7 +104,7 @@ public sealed partial class MVPSystem
 
                 // The event's weapon, else the one the attacker fired last.
                 var weapon = (string.IsNullOrEmpty(@event.Weapon)
-                    ? St.UniqueIndexId2Weapon.GetValueOrDefault(attacker.Index, "")
+                    ? State.UniqueIndexId2Weapon.GetValueOrDefault(attacker.Index, "")
                     : @event.Weapon).Replace("weapon_", "");
                 if (weapon.Contains("knife") || weapon.Contains("bayonet")) stats.KnifeKills++;
                 else if (GrenadeWeapons.Contains(weapon)) stats.GrenadeKills++;

@@ -24,17 +24,17 @@ namespace CS2MVPSystem
             try
             {
                 // Initialize plugin state
-                St.EnsureDefaultConfigFile(ModuleDirectory);
+                State.EnsureDefaultConfigFile(ModuleDirectory);
                 // The config file is written first so that the load that follows always has a file
                 // to read.
-                St.LoadConfig(ModuleDirectory, Config);
+                State.LoadConfig(ModuleDirectory, Config);
                 
                 // Reset all round-scoped data
-                St.Players.Clear();
+                State.Players.Clear();
                 // Player stats and weapon lookups are kept only per round, so a hot reload starts
                 // from an empty state rather than stale entries.
-                St.UniqueIndexId2Weapon.Clear();
-                St.Msg.Reset();
+                State.UniqueIndexId2Weapon.Clear();
+                State.Msg.Reset();
 
                 // Register event handlers
                 RegisterEventHandler<EventRoundStart>(OnRoundStart);
@@ -68,7 +68,7 @@ namespace CS2MVPSystem
         public void OnConfigParsed(MVPSystemConfig config)
         {
             Config = config;
-            St.LoadConfig(ModuleDirectory, Config);
+            State.LoadConfig(ModuleDirectory, Config);
         }
     }
 }

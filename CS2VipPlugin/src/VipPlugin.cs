@@ -95,7 +95,7 @@ public sealed partial class VipPlugin : BasePlugin, IPluginConfig<VipConfig>
     private readonly Random _rng = new();
 
     // Double Jump state: tracks jumps used and button state per player
-    private readonly System.Collections.Concurrent.ConcurrentDictionary<ulong, (int JumpsUsed, PlayerButtons OldButtons, PlayerFlags Flags)> _doubleJumpState = new();
+    private readonly ConcurrentDictionary<ulong, (int JumpsUsed, PlayerButtons OldButtons, PlayerFlags Flags)> _doubleJumpState = new();
     private readonly HashSet<ulong> _doubleJumpEnabledPlayers = new();
 
     // ==================== LIFECYCLE ====================
@@ -110,7 +110,7 @@ public sealed partial class VipPlugin : BasePlugin, IPluginConfig<VipConfig>
         RegisterEventHandler<EventPlayerDeath>(OnPlayerDeath);
         RegisterEventHandler<EventSmokegrenadeDetonate>(OnSmokeDetonate);
         RegisterEventHandler<EventPlayerConnectFull>(OnPlayerConnect);
-        RegisterListener<CounterStrikeSharp.API.Core.Listeners.OnTick>(OnTick);
+        RegisterListener<Listeners.OnTick>(OnTick);
         RegisterEventHandler<EventPlayerDisconnect>(OnPlayerDisconnect);
 
         // Chat message prefix handling

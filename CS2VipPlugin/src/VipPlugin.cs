@@ -948,8 +948,8 @@ public sealed partial class VipPlugin : BasePlugin, IPluginConfig<VipConfig>
                         // A NULL expiry is shown as "Permanent", and other dates are shown as
                         // stored, without the time of day.
                         var expires = v.Expires.HasValue ? v.Expires.Value.ToString("yyyy-MM-dd") : "Permanent";
-                        var isOnline = GetPlayerBySteamId(v.SteamId) != null ? $"{ChatColors.Green}●" : $"{ChatColors.Grey}○";
-                        command.ReplyToCommand($" {isOnline} {ChatColors.Gold}{v.SteamId} {ChatColors.White}({v.Name}) | {ChatColors.Magenta}{v.Group} {ChatColors.White}| {expires}");
+                        var onlineMark = GetPlayerBySteamId(v.SteamId) != null ? $"{ChatColors.Green}●" : $"{ChatColors.Grey}○";
+                        command.ReplyToCommand($" {onlineMark} {ChatColors.Gold}{v.SteamId} {ChatColors.White}({v.Name}) | {ChatColors.Magenta}{v.Group} {ChatColors.White}| {expires}");
                     }
 
                     if (vipList.Count > 20)

@@ -43,9 +43,9 @@ public sealed class StandInServer
         }
     }
 
-    private CCSPlayerController P(string name) => Host.Players.First(p => p.IsValid && p.PlayerName == name);
+    private CCSPlayerController PlayerNamed(string name) => Host.Players.First(p => p.IsValid && p.PlayerName == name);
 
-    private CCSPlayerController? Maybe(string name) => name == "world" ? null : P(name);
+    private CCSPlayerController? PlayerOrWorld(string name) => name == "world" ? null : PlayerNamed(name);
 
     private static CsTeam ParseTeam(string team) => team.ToLower() switch
     {
@@ -54,39 +54,39 @@ public sealed class StandInServer
 
     public void Execute(string line)
     {
-        var w = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        if (w.Length == 0) return;
+        var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        if (words.Length == 0) return;
         try
         {
-            var rest = (int from) => string.Join(' ', w.Skip(from));
-            switch (w[0])
+            var rest = (int from) => string.Join(' ', words.Skip(from));
+            switch (words[0])
             {
-                case "connect": Connect(w[1], ulong.Parse(w[2]), false); break;
-                case "bot": Connect(w[1], 0, true); break;
-                case "team": Team(P(w[1]), ParseTeam(w[2])); break;
-                case "spawn": Spawn(P(w[1])); break;
-                case "say": Host.Say(P(w[1]), rest(2), false); break;
-                case "say_team": Host.Say(P(w[1]), rest(2), true); break;
-                case "cmd": Host.ExecuteCommand(P(w[1]), rest(2)); break;
-                case "choose": Host.Choose(P(w[1]), int.Parse(w[2])); break;
-                case "hurt": Hurt(P(w[1]), Maybe(w[2]), int.Parse(w[3]), w.ElementAtOrDefault(4) ?? ""); break;
-                case "fire": Host.Fire(new EventWeaponFire { Userid = P(w[1]), Weapon = w[2] }); break;
-                case "kill": Kill(Maybe(w[1]), P(w[2]), w[3], w.Skip(4).ToArray()); break;
-                case "smoke": Smoke(P(w[1])); break;
-                case "jump": Jump(P(w[1])); break;
-                case "land": Land(P(w[1])); break;
-                case "disconnect": Disconnect(P(w[1])); break;
+                case "connect": Connect(words[1], ulong.Parse(words[2]), false); break;
+                case "bot": Connect(words[1], 0, true); break;
+                case "team": Team(PlayerNamed(words[1]), ParseTeam(words[2])); break;
+                case "spawn": Spawn(PlayerNamed(words[1])); break;
+                case "say": Host.Say(PlayerNamed(words[1]), rest(2), false); break;
+                case "say_team": Host.Say(PlayerNamed(words[1]), rest(2), true); break;
+                case "cmd": Host.ExecuteCommand(PlayerNamed(words[1]), rest(2)); break;
+                case "choose": Host.Choose(PlayerNamed(words[1]), int.Parse(words[2])); break;
+                case "hurt": Hurt(PlayerNamed(words[1]), PlayerOrWorld(words[2]), int.Parse(words[3]), words.ElementAtOrDefault(4) ?? ""); break;
+                case "fire": Host.Fire(new EventWeaponFire { Userid = PlayerNamed(words[1]), Weapon = words[2] }); break;
+                case "kill": Kill(PlayerOrWorld(words[1]), PlayerNamed(words[2]), words[3], words.Skip(4).ToArray()); break;
+                case "smoke": Smoke(PlayerNamed(words[1])); break;
+                case "jump": Jump(PlayerNamed(words[1])); break;
+                case "land": Land(PlayerNamed(words[1])); break;
+                case "disconnect": Disconnect(PlayerNamed(words[1])); break;
                 case "round_start": Host.Fire(new EventRoundStart()); PluginHost.Print($"[game] Round {_rules.TotalRoundsPlayed + 1} started"); break;
-                case "round_end": RoundEnd(ParseTeam(w[1])); break;
-                case "warmup": _rules.WarmupPeriod = w[1] == "on"; PluginHost.Print($"[game] Warmup {w[1]}"); break;
-                case "mvp": Host.Fire(new EventRoundMvp { Userid = P(w[1]) }); break;
-                case "admin": Admin(P(w[1]), w[2]); break;
-                case "reload": Host.Reload(w[1]); break;
-                case "wait": Host.Advance(float.Parse(w[1])); break;
-                case "sleep": Sleep(float.Parse(w[1])); break;
+                case "round_end": RoundEnd(ParseTeam(words[1])); break;
+                case "warmup": _rules.WarmupPeriod = words[1] == "on"; PluginHost.Print($"[game] Warmup {words[1]}"); break;
+                case "mvp": Host.Fire(new EventRoundMvp { Userid = PlayerNamed(words[1]) }); break;
+                case "admin": Admin(PlayerNamed(words[1]), words[2]); break;
+                case "reload": Host.Reload(words[1]); break;
+                case "wait": Host.Advance(float.Parse(words[1])); break;
+                case "sleep": Sleep(float.Parse(words[1])); break;
                 case "status": foreach (var p in Utilities.GetPlayers()) PluginHost.Print(Status(p)); break;
                 default:
-                    if (w[0].StartsWith("css_")) Host.ExecuteCommand(null, line);
+                    if (words[0].StartsWith("css_")) Host.ExecuteCommand(null, line);
                     else PluginHost.Print($"[server] Unknown line: {line}");
                     break;
             }
@@ -156,7 +156,7 @@ public sealed class StandInServer
         Host.Fire(new EventPlayerDeath
         {
             Userid = victim, Attacker = attacker, Weapon = weapon,
-            Assister = assister == null ? null : P(assister), Assistedflash = Opt("flash") != null,
+            Assister = assister == null ? null : PlayerNamed(assister), Assistedflash = Opt("flash") != null,
             Headshot = options.Contains("hs"), Penetrated = options.Contains("wallbang") ? 1 : 0, Noscope = options.Contains("noscope")
         });
     }

@@ -2,7 +2,7 @@ using System.Text.Json.Nodes;
 
 namespace CS2Plugins.Tests;
 
-/// <summary>The MVP plugin's jobs, through the stand-in server.</summary>
+/// <summary>What the MVP plugin does, through the stand-in server.</summary>
 public class MvpTests
 {
     private const string Config = "CS2MVPSystem/CS2MVPSystem.json";

@@ -1,6 +1,6 @@
 namespace CS2Plugins.Tests;
 
-/// <summary>The VIP plugin's jobs, through the stand-in server, against MariaDB.</summary>
+/// <summary>What the VIP plugin does, through the stand-in server, against MariaDB.</summary>
 public class VipTests
 {
     private const string Alice = "76561198000000001", Bob = "76561198000000002";
